@@ -1,0 +1,8 @@
+namespace Selrinor
+{
+    public enum HTTPThrottleType
+    {
+        None = 0,
+        Fixed = 2
+    }
+}

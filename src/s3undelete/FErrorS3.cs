@@ -1,0 +1,11 @@
+using System;
+namespace Selrinor
+{
+	internal static class FErrorS3
+	{
+		public static bool IsS3InvalidObjectStateError(this FError theError)
+		{
+			return theError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, -51002) && theError.UserInfo.ContainsKey("AmazonCode") && theError.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState");
+		}
+	}
+}

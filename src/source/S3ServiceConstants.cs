@@ -1,0 +1,13 @@
+namespace Selrinor
+{
+	public class S3ServiceConstants
+	{
+		public static string ErrorDomain
+		{
+			get
+			{
+				return "S3ServiceErrorDomain";
+			}
+		}
+	}
+}
