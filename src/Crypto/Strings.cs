@@ -1,0 +1,24 @@
+using System.Text;
+
+namespace Selrinor
+{
+	public static class Strings
+	{
+		public static string GetLastPathComponent(string thePath) {
+			string path = thePath.TrimEnd('/');
+			return path.Substring(path.LastIndexOf('/') + 1);
+		}
+
+		public static string GetStringByAppendingPathComponent(string thePath, string theComponent) {
+			return thePath.TrimEnd('/') + "/" + theComponent.TrimStart('/');
+		}
+
+		public static string HexStringWithBytes(byte[] theBytes) {
+			StringBuilder b = new StringBuilder(theBytes.Length * 2);
+			foreach (byte theByte in theBytes) {
+				b.Append(theByte.ToString("x2"));
+			}
+			return b.ToString();
+		}
+	}
+}
