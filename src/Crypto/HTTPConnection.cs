@@ -195,8 +195,8 @@ namespace Selrinor
 					return false;
 				}
 			} else {
-				if (webRequest.ContentLength != -1) {
-					webRequest.ContentLength = -1;
+				if (webRequest.ContentLength != 0) {
+					webRequest.Headers.Remove("Content-Length");
 				}
 				if (!ReadResponse(theOutBuffer, theDTD, ref error)) {
 					return false;
