@@ -264,7 +264,7 @@ namespace Selrinor
 						}
 						else
 						{
-							if (itemForName.VersionIds.Length == 0)
+							if (string.IsNullOrEmpty(itemForName.VersionIds))
 							{
 								itemForName.VersionIds = version.VersionIds;
 							}
