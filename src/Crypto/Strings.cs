@@ -1,4 +1,4 @@
-using System.Text;
+using System;
 
 namespace Selrinor
 {
@@ -14,11 +14,7 @@ namespace Selrinor
 		}
 
 		public static string HexStringWithBytes(byte[] theBytes) {
-			StringBuilder b = new StringBuilder(theBytes.Length * 2);
-			foreach (byte theByte in theBytes) {
-				b.Append(theByte.ToString("x2"));
-			}
-			return b.ToString();
+			return Convert.ToHexStringLower(theBytes);
 		}
 	}
 }
