@@ -119,7 +119,7 @@ namespace Selrinor
 					return null;
 				}
 				
-				// Remember the last object name so the next request starts after it.
+				// Remember the last object or folder name so the next request starts after it.
 				string lastObjectName = null;
 				
 				List<Item> ret = new List<Item>();
@@ -141,6 +141,7 @@ namespace Selrinor
 					foreach (XmlNode commonPrefixNode in commonPrefixNodes)
 					{
 						string commonPrefix = commonPrefixNode.InnerText;
+						lastObjectName = "/" + s3BucketName + "/" + commonPrefix;
 						
 						// strip the trailing delimiter
 						commonPrefix = commonPrefix.Substring(0, commonPrefix.Length - 1);
