@@ -260,7 +260,7 @@ namespace Selrinor
 			String hexPayloadHash = null;
 			if (theRequestBody != null)
 			{
-				httpConn.SetRequestHeader("Content-Length", theRequestBody.Length.ToString());
+				httpConn.SetRequestHeader("Content-Length", length.ToString());
 				if (offset == 0 && length == theRequestBody.Length)
 				{
 					// this is the usual (hopefully faster) case
