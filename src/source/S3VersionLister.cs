@@ -81,6 +81,11 @@ namespace Selrinor
 				queryStringSB.Append("&key-marker=");
 				queryStringSB.Append(Uri.EscapeDataString(_keyMarker));
 			}
+			if (_versionIdMarker != null)
+			{
+				queryStringSB.Append("&version-id-marker=");
+				queryStringSB.Append(Uri.EscapeDataString(_versionIdMarker));
+			}
 			queryStringSB.Append("&max-keys=500");
 			
 			string host = _host;
@@ -137,6 +142,7 @@ namespace Selrinor
 					_keyMarker = nextKeyMarkerList[0].InnerText;
 				}
 				XmlNodeList nextVersionIdMarkerList = doc.SelectNodes("//a:ListVersionsResult/a:NextVersionIdMarker", nsmgr);
+				_versionIdMarker = null;
 				if (nextVersionIdMarkerList.Count > 0)
 				{
 					_versionIdMarker = nextVersionIdMarkerList[0].InnerText;
