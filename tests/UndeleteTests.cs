@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Selrinor;
 using Xunit;
 
@@ -30,6 +33,30 @@ public class UndeleteTests : IClassFixture<S3StandIn>
 		Assert.Equal(new[] { "delete markers removed: 2", "undeleted /undeleting/docs/report.txt", "undeleted /undeleting/docs/sub/old notes.txt" }, Lines(output));
 		output = S3StandIn.Run("list", "us-east-1", _endpoint + "/undeleting");
 		Assert.Equal(new[] { "/undeleting/gone.txt", "/undeleting/old.txt", "undeleted objects found: 2" }, Lines(output));
+	}
+
+	private class StopOp : OpDelegate
+	{
+		public int Calls;
+		public bool OpShouldContinue(ref FError error) {
+			Calls++;
+			return false;
+		}
+		public void OpStatusMessageDidChange(object theObject, string theStatusMessage, long theObjectCount) {
+		}
+	}
+
+	[Fact]
+	public void ExecuteAsksTheDelegateBeforeRetryingAnInternalError() {
+		// The stand-in answers a malformed tagging body with HTTP 500 every time.
+		FError error = null;
+		StopOp op = new StopOp();
+		S3Request request = S3Request.New("PUT", "127.0.0.1", _s3.Port, false, "/listing", "tagging", _s3.Sap, ref error);
+		Task<bool> execute = Task.Run(() => request.Execute(new MemoryStream(Encoding.UTF8.GetBytes("<Tagging>")), 0, 9, new MemoryStream(), null, op, ref error));
+		Assert.True(execute.Wait(TimeSpan.FromSeconds(30)), "Execute kept retrying");
+		Assert.False(execute.Result);
+		Assert.Equal(1, op.Calls);
+		Assert.Equal(500, error.UserInfo.GetInt("HTTPStatusCode"));
 	}
 
 	[Fact]

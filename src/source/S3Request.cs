@@ -202,7 +202,7 @@ namespace Selrinor
 				
 				// Call back before retrying.
 				// If the delegate returns false, abort the whole backup.
-				if (!internalError && !slowDown && (!retry || theOD == null || !theOD.OpShouldContinue(ref error)))
+				if ((!internalError && !slowDown && (!retry || theOD == null)) || (theOD != null && !theOD.OpShouldContinue(ref error)))
 				{
 					break;
 				}
