@@ -64,6 +64,7 @@ public class S3StandIn : IDisposable
 				Send("DELETE", "/" + bucket + "/" + key, null, null);
 			}
 		}
+		Send("PUT", "/listing/keep.txt", null, "newest contents of keep.txt");
 		foreach (string key in new[] { "k000", "k250", "k504" }) {
 			Send("DELETE", "/paging/many/" + key, null, null);
 		}

@@ -35,6 +35,15 @@ public class UndeleteTests : IClassFixture<S3StandIn>
 		Assert.Equal(new[] { "/undeleting/gone.txt", "/undeleting/old.txt", "undeleted objects found: 2" }, Lines(output));
 	}
 
+	[Fact]
+	public void VersionListerReportsNewestVersionAndLeavesOutDeletedOnRequest() {
+		FError error = null;
+		Dictionary<string, Item> items = new S3Service(_s3.Sap, "127.0.0.1", _s3.Port, false, true).GetItemsByName("/listing", false, null, ref error);
+		Assert.NotNull(items);
+		Assert.Equal(new[] { "docs", "keep.txt" }, items.Keys.OrderBy(name => name, StringComparer.Ordinal));
+		Assert.Equal((ulong)"newest contents of keep.txt".Length, items["keep.txt"].FileSize);
+	}
+
 	private class StopOp : OpDelegate
 	{
 		public int Calls;

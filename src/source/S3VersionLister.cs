@@ -61,6 +61,16 @@ namespace Selrinor
 					}
 				}
 			}
+			if (ret != null && !theIncludeDeletedItems)
+			{
+				foreach (Item item in new List<Item>(ret.Values))
+				{
+					if (item.IsDeleted)
+					{
+						ret.Remove(item.Name);
+					}
+				}
+			}
 			return ret;
 		}
 		
@@ -279,6 +289,10 @@ namespace Selrinor
 								itemForName.VersionIds = itemForName.VersionIds + " " + version.VersionIds;
 							}
 							itemForName.IsDeleted = version.IsDeleted;
+							itemForName.FileLastModifiedUtc = version.FileLastModifiedUtc;
+							itemForName.FileSize = version.FileSize;
+							itemForName.StorageClass = version.StorageClass;
+							itemForName.Checksum = version.Checksum;
 						}
 					}
 					ret[itemForName.Name] = itemForName;
