@@ -25,7 +25,7 @@ namespace Selrinor
                     int nread = theFrom.Read(data, nreceived, tocopy);
                     if (nread <= 0)
                     {
-                        error = new FError(GetErrorDomain(), -4, "failed to read " + length + " bytes from stream (received " + nreceived + ")");
+                        error = new FError(GetErrorDomain(), FError.ERROR_EOF, "failed to read " + length + " bytes from stream (received " + nreceived + ")");
                         return null;
                     }
                     nreceived += nread;
@@ -59,7 +59,7 @@ namespace Selrinor
                     int nread = theFrom.Read(data, 0, (int)tocopy);
                     if (nread <= 0)
                     {
-                        error = new FError(GetErrorDomain(), -4, "failed to read " + length + " bytes from stream (received " + nreceived + ")");
+                        error = new FError(GetErrorDomain(), FError.ERROR_EOF, "failed to read " + length + " bytes from stream (received " + nreceived + ")");
                         return false;
                     }
                     bool allzeroes = false;
@@ -88,7 +88,7 @@ namespace Selrinor
                 UInt32 hr = (UInt32)Marshal.GetHRForException(e);
                 if (hr == HRESULT.ERROR_SHARING_VIOLATION || hr == HRESULT.ERROR_LOCK_VIOLATION)
                 {
-                    error = new FError("FileManagerErrorDomain", -130, "Error reading stream: " + e.Message);
+                    error = new FError("FileManagerErrorDomain", FError.ERROR_WINDOWS_FILE_IN_USE, "Error reading stream: " + e.Message);
                 }
 
                 return false;

@@ -5,7 +5,7 @@ namespace Selrinor
 	{
 		public static bool IsS3InvalidObjectStateError(this FError theError)
 		{
-			return theError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, -51002) && theError.UserInfo.ContainsKey("AmazonCode") && theError.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState");
+			return theError.IsErrorWithDomainAndCode(S3ServiceConstants.ErrorDomain, FError.S3SERVICE_AMAZON_ERROR) && theError.UserInfo.ContainsKey("AmazonCode") && theError.UserInfo.GetString("AmazonCode").Equals("InvalidObjectState");
 		}
 	}
 }

@@ -114,7 +114,7 @@ namespace Selrinor
 					break;
 				}
 				
-				if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -2))
+				if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), FError.ERROR_NOT_FOUND))
 				{
 					// File not found error. Don't retry.
 					break;
@@ -123,7 +123,7 @@ namespace Selrinor
 				bool internalError = false;
 				bool slowDown = false;
 				
-				if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -16))
+				if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), FError.ERROR_TEMPORARY_REDIRECT))
 				{
 					// Redirect.  Get the new endpoint from the error, and retry.
 					Uri uri = new Uri(error.UserInfo.GetString("location"));
@@ -139,7 +139,7 @@ namespace Selrinor
 					retry = true;
 				}
 				
-				else if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), -51002))
+				else if (error.IsErrorWithDomainAndCode(S3Service.GetErrorDomain(), FError.S3SERVICE_AMAZON_ERROR))
 				{
 					int httpStatusCode = error.UserInfo.GetInt("HTTPStatusCode");
 					string amazonCode = error.UserInfo.GetString("AmazonCode");
@@ -198,7 +198,7 @@ namespace Selrinor
 					shouldSleep = true;
 				}
 
-				bool requestTimeTooSkewed = error.Code == -135;
+				bool requestTimeTooSkewed = error.Code == FError.ERROR_INCOMPLETE_HTTP_RESPONSE;
 				
 				// Call back before retrying.
 				// If the delegate returns false, abort the whole backup.
@@ -339,13 +339,13 @@ namespace Selrinor
 			{
 				S3ErrorResult S3ErrorResult = new S3ErrorResult(_method + " " + url.ToString(), theResponseBody.ToArray(), _httpResponseCode);
 				string message = url.ToString() + " not found";
-				error = new FError(S3Service.GetErrorDomain(), -2, message, S3ErrorResult.Error.UserInfo);
+				error = new FError(S3Service.GetErrorDomain(), FError.ERROR_NOT_FOUND, message, S3ErrorResult.Error.UserInfo);
 				return false;
 			}
 			
 			if (_httpResponseCode == 405)
 			{
-				error = new FError(S3Service.GetErrorDomain(), -17, url.ToString() + " 405 error");
+				error = new FError(S3Service.GetErrorDomain(), FError.ERROR_RRS_NOT_FOUND, url.ToString() + " 405 error");
 				return false;
 			}
 			
@@ -353,7 +353,7 @@ namespace Selrinor
 			{
 				// Handle redirect.  Store redirect location in userInfo on error.
 				string location = _responseHeaders["Location"];
-				error = new FError(S3Service.GetErrorDomain(), -16, "redirect");
+				error = new FError(S3Service.GetErrorDomain(), FError.ERROR_TEMPORARY_REDIRECT, "redirect");
 				error.UserInfo.Put("location", location);
 				return false;
 			}
