@@ -238,7 +238,7 @@ namespace Selrinor
 						if (threadCount < 1) {
 							threadCount = 1;
 						}
-						double kbpsPerThread = (double)httpThrottle.KBPS / (double)threadCount;
+						double kbpsPerThread = (double)httpThrottle.KBPS / threadCount;
 						long maxBytesToPutOnStreamPerSec = (long)(kbpsPerThread * 1000.0);
 						long maxBytesToPutOnStreamPerTick = maxBytesToPutOnStreamPerSec / 10;
 						if (readThisTime > maxBytesToPutOnStreamPerTick) {

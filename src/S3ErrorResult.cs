@@ -62,7 +62,7 @@ namespace Selrinor
 			if (myError == null) {
 				if (theHTTPStatusCode == 500) {
 					myError = new FError(S3Service.GetErrorDomain(), FError.S3SERVICE_AMAZON_ERROR, "S3 error 500");
-					myError.UserInfo.Put("HTTPStatusCode", (int)500);
+					myError.UserInfo.Put("HTTPStatusCode", 500);
 					myError.UserInfo.Put("AmazonCode", "InternalError");
 				} else {
 					myError = new FError(S3Service.GetErrorDomain(), FError.S3SERVICE_AMAZON_ERROR, "S3 error " + theHTTPStatusCode);

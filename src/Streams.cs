@@ -21,7 +21,7 @@ namespace Selrinor
             {
                 while (nreceived < length)
                 {
-                    int tocopy = (int)(length - nreceived);
+                    int tocopy = length - nreceived;
                     int nread = theFrom.Read(data, nreceived, tocopy);
                     if (nread <= 0)
                     {
@@ -53,7 +53,7 @@ namespace Selrinor
             {
                 while (nreceived < length)
                 {
-                    long tocopy = (long)(length - nreceived);
+                    long tocopy = length - nreceived;
                     if (tocopy > BUFSIZE)
                         tocopy = BUFSIZE;
                     int nread = theFrom.Read(data, 0, (int)tocopy);

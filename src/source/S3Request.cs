@@ -134,7 +134,7 @@ namespace Selrinor
 					}
 					else
 					{
-						this._port = (long)uri.Port;
+						this._port = uri.Port;
 					}
 					retry = true;
 				}
