@@ -11,8 +11,8 @@ namespace Selrinor
 		}
 		public static double TimeIntervalSince1970(this DateTime theDateTime) {
 			DateTime date1970 = Get1970Date();
-			TimeSpan timeSinceReferenceDate = theDateTime.ToUniversalTime().Subtract(date1970);
-			return timeSinceReferenceDate.TotalSeconds;
+			TimeSpan timeSince1970 = theDateTime.ToUniversalTime().Subtract(date1970);
+			return timeSince1970.TotalSeconds;
 		}
 		public static DateTime UtcDateWithTimeIntervalSinceReferenceDate(double theSeconds) {
 			return GetReferenceDate().AddSeconds(theSeconds);

@@ -54,9 +54,9 @@ namespace Selrinor
             }
 
             byte[] stringToSignSignature = null;
-            using (HMACSHA256 sha = new HMACSHA256(signingKey))
+            using (HMACSHA256 hmac = new HMACSHA256(signingKey))
             {
-                stringToSignSignature = sha.ComputeHash(Encoding.UTF8.GetBytes(stringToSign));
+                stringToSignSignature = hmac.ComputeHash(Encoding.UTF8.GetBytes(stringToSign));
             }
 
             string hexStringToSignSignature = Strings.HexStringWithBytes(stringToSignSignature);
@@ -74,27 +74,27 @@ namespace Selrinor
             string ksecret = "AWS4" + _secretKey;
 
             byte[] dateKey = null;
-            using (HMACSHA256 sha1 = new HMACSHA256(Encoding.UTF8.GetBytes(ksecret)))
+            using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ksecret)))
             {
-                dateKey = sha1.ComputeHash(Encoding.UTF8.GetBytes(theDateString));
+                dateKey = hmac.ComputeHash(Encoding.UTF8.GetBytes(theDateString));
             }
 
             byte[] dateRegionKey = null;
-            using (HMACSHA256 sha2 = new HMACSHA256(dateKey))
+            using (HMACSHA256 hmac = new HMACSHA256(dateKey))
             {
-                dateRegionKey = sha2.ComputeHash(Encoding.UTF8.GetBytes(_regionName));
+                dateRegionKey = hmac.ComputeHash(Encoding.UTF8.GetBytes(_regionName));
             }
 
             byte[] dateRegionServiceKey = null;
-            using (HMACSHA256 sha3 = new HMACSHA256(dateRegionKey))
+            using (HMACSHA256 hmac = new HMACSHA256(dateRegionKey))
             {
-                dateRegionServiceKey = sha3.ComputeHash(Encoding.UTF8.GetBytes("s3"));
+                dateRegionServiceKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("s3"));
             }
 
             byte[] signingKey = null;
-            using (HMACSHA256 sha4 = new HMACSHA256(dateRegionServiceKey))
+            using (HMACSHA256 hmac = new HMACSHA256(dateRegionServiceKey))
             {
-                signingKey = sha4.ComputeHash(Encoding.UTF8.GetBytes("aws4_request"));
+                signingKey = hmac.ComputeHash(Encoding.UTF8.GetBytes("aws4_request"));
             }
 
             return signingKey;

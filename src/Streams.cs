@@ -62,16 +62,16 @@ namespace Selrinor
                         error = new FError(GetErrorDomain(), FError.ERROR_EOF, "failed to read " + length + " bytes from stream (received " + nreceived + ")");
                         return false;
                     }
-                    bool allzeroes = false;
+                    bool foundNonZero = false;
                     for (int i = 0; i < nread; i++)
                     {
                         if (data[i] != 0)
                         {
-                            allzeroes = true;
+                            foundNonZero = true;
                             break;
                         }
                     }
-                    if (allzeroes == false && nread > 128)
+                    if (foundNonZero == false && nread > 128)
                     {
                         error = new FError(GetErrorDomain(), -1, "attempted to write " + nread + " nulls");
                         return false;

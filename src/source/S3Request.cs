@@ -198,7 +198,7 @@ namespace Selrinor
 					shouldSleep = true;
 				}
 
-				bool requestTimeTooSkewed = error.Code == FError.ERROR_INCOMPLETE_HTTP_RESPONSE;
+				bool incompleteResponse = error.Code == FError.ERROR_INCOMPLETE_HTTP_RESPONSE;
 				
 				// Call back before retrying.
 				// If the delegate returns false, abort the whole backup.
@@ -207,7 +207,7 @@ namespace Selrinor
 					break;
 				}
 				
-				if (!internalError && !requestTimeTooSkewed && !retry)
+				if (!internalError && !incompleteResponse && !retry)
 				{
 					// Done without success.
 					break;
@@ -337,9 +337,9 @@ namespace Selrinor
 			
 			if (_httpResponseCode == 404)
 			{
-				S3ErrorResult S3ErrorResult = new S3ErrorResult(_method + " " + url.ToString(), theResponseBody.ToArray(), _httpResponseCode);
+				S3ErrorResult errorResult = new S3ErrorResult(_method + " " + url.ToString(), theResponseBody.ToArray(), _httpResponseCode);
 				string message = url.ToString() + " not found";
-				error = new FError(S3Service.GetErrorDomain(), FError.ERROR_NOT_FOUND, message, S3ErrorResult.Error.UserInfo);
+				error = new FError(S3Service.GetErrorDomain(), FError.ERROR_NOT_FOUND, message, errorResult.Error.UserInfo);
 				return false;
 			}
 			
