@@ -21,8 +21,7 @@ namespace Selrinor
 			if (theSeconds >= 253402300800) {
 				return DateTime.MaxValue.ToUniversalTime();
 			}
-			DateTime dateTime = Get1970Date();
-			return dateTime.AddSeconds(theSeconds);
+			return Get1970Date().AddSeconds(theSeconds);
 		}
 		
 		private static DateTime GetReferenceDate() {

@@ -32,15 +32,13 @@ namespace Selrinor
 		}
 
 		public static string HashDataBase64Encode(byte[] data) {
-			MD5 md5 = MD5.Create();
-			using (md5) {
+			using (MD5 md5 = MD5.Create()) {
 				return Bytes.EncodeBase64(md5.ComputeHash(data));
 			}
 		}
 
 		public static string HashDataBase64Encode(byte[] data, int offset, int length) {
-			MD5 md5 = MD5.Create();
-			using (md5) {
+			using (MD5 md5 = MD5.Create()) {
 				return Bytes.EncodeBase64(md5.ComputeHash(data, offset, length));
 			}
 		}
